@@ -260,5 +260,11 @@ namespace PosServer.Service
                 Array.Resize<byte>(ref inBuffer, position);
             return inBuffer;
         }
+
+        // 异常的全部信息: 消息, 堆栈, 内部异常
+        public static string GED(this Exception ex)
+        {
+            return ex.ToString();
+        }
     }
 }
