@@ -15,22 +15,17 @@ namespace PosServer.Tests
         public MemberTests(ServerFixture server)
         {
             mServer = server;
-            Execute("insert into t_cfg values (?, 'sxposflag')", mShop);
-            Execute("insert into t_cfg values (?, 'eShopXN6')", mShop + "y");
-            Execute("insert into t_member values (?, 'C001', '张三')", mShop);
-            Execute("insert into t_member values (?, 'C001', '李四')", mShop + "n");
-            Execute("insert into t_member_yun values (?, 'C001', '王五')", mShop + "y");
-        }
-
-        private static void Execute(string sql, string shop)
-        {
-            DbHelper.Select(sql, shop);
+            DbHelper.Select("insert into t_cfg values (?, 'sxposflag')", mShop);
+            DbHelper.Select("insert into t_cfg values (?, 'eShopXN6')", mShop + "y");
+            DbHelper.Select("insert into t_member values (?, 'C001', '张三')", mShop);
+            DbHelper.Select("insert into t_member values (?, 'C001', '李四')", mShop + "n");
+            DbHelper.Select("insert into t_member_yun values (?, 'C001', '王五')", mShop + "y");
         }
 
         public void Dispose()
         {
             foreach (string table in new[] { "t_cfg", "t_member", "t_member_yun" })
-                Execute("delete from " + table + " where shop_id like ?", mShop + "%");
+                DbHelper.Select("delete from " + table + " where shop_id like ?", mShop + "%");
         }
 
         private static string Query(string shop, string cardNo)
