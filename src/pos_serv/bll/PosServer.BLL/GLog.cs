@@ -20,12 +20,13 @@ namespace PosServer.BLL
         // 每天一个文件, 放在程序目录的 log 文件夹下
         private static void Write(string prefix, string log)
         {
+            DateTime now = DateTime.Now;
             lock (mLock)
             {
                 string dir = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "log");
                 Directory.CreateDirectory(dir);
-                File.AppendAllText(Path.Combine(dir, prefix + DateTime.Now.ToString("yyyyMMdd") + ".log"),
-                    DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.fff") + " " + log + Environment.NewLine);
+                File.AppendAllText(Path.Combine(dir, prefix + now.ToString("yyyyMMdd") + ".log"),
+                    now.ToString("yyyy-MM-dd HH:mm:ss.fff") + " " + log + Environment.NewLine);
             }
         }
     }
