@@ -63,6 +63,10 @@ namespace PosServer.Tests
             JObject json = mServer.Call3("Member", "Query", Query(mShop, "C999"));
             Assert.Equal(1, (int)json["Code"]);
             Assert.Equal("会员不存在", (string)json["Message"]);
+
+            // 解压后超过 8000 字节的请求
+            json = mServer.Call("Member", "Query", Query(mShop, new string('9', 9000)));
+            Assert.Equal("会员不存在", (string)json["Message"]);
         }
 
         [Fact]

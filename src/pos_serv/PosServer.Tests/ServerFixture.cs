@@ -87,20 +87,26 @@ namespace PosServer.Tests
             return JObject.Parse(Encoding.UTF8.GetString(body));
         }
 
-        // 请求用 zlib 压缩, 应答用 DeflateStream 另行解压 (跳过 2 字节的 zlib 头)
+        // 请求用 zlib 压缩; 应答用 DeflateStream 另行解压 (跳过 2 字节的 zlib 头), 且须恰是这段 JSON 压缩后的字节
         public JObject Call(string className, string actionName, string json)
         {
-            byte[] src = Encoding.UTF8.GetBytes(json);
-            uint len = 8000;
+            byte[] body = ReadBody(Send(BaseUrl + "call/" + className + "/" + actionName, Compress(Encoding.UTF8.GetBytes(json))));
+            using (DeflateStream ds = new DeflateStream(new MemoryStream(body, 2, body.Length - 2), CompressionMode.Decompress))
+            using (MemoryStream ms = new MemoryStream())
+            {
+                ds.CopyTo(ms);
+                Assert.Equal(Compress(ms.ToArray()), body);
+                return JObject.Parse(Encoding.UTF8.GetString(ms.ToArray()));
+            }
+        }
+
+        private static byte[] Compress(byte[] src)
+        {
+            uint len = (uint)src.Length * 2 + 13;
             byte[] dest = new byte[len];
             BLL.AppContext.compress(ref dest[0], ref len, ref src[0], (uint)src.Length);
             Array.Resize(ref dest, (int)len);
-            byte[] body = ReadBody(Send(BaseUrl + "call/" + className + "/" + actionName, dest));
-            using (DeflateStream ds = new DeflateStream(new MemoryStream(body, 2, body.Length - 2), CompressionMode.Decompress))
-            using (StreamReader reader = new StreamReader(ds, Encoding.UTF8))
-            {
-                return JObject.Parse(reader.ReadToEnd());
-            }
+            return dest;
         }
 
         public void Dispose()

@@ -95,6 +95,13 @@ namespace PosServer.Tests
             json = mServer.Call("GLog", "Nothing", "{\"ShopID\":\"s1\",\"Data\":{}}");
             Assert.Equal(1, (int)json["Code"]);
             Assert.Equal("请联系管理员:GLog#Nothing:请求对象方法[PosServer.BLL.GLog.Nothing]不存在", (string)json["Message"]);
+
+            // 压缩后仍超过 8000 字节的应答
+            string name = "";
+            for (int i = 0; i < 600; i++)
+                name += Guid.NewGuid().ToString("N");
+            json = mServer.Call(name, "Query", "{\"ShopID\":\"s1\",\"Data\":{}}");
+            Assert.Equal("请联系管理员:" + name + "#Query:请对象[PosServer.BLL." + name + "]不存在", (string)json["Message"]);
         }
 
         [Fact]

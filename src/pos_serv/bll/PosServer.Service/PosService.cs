@@ -206,7 +206,11 @@ namespace PosServer.Service
             uint srclen = (uint)bytes.Length;
             uint destlen = 8000;
             byte[] destbytes = new byte[destlen];
-            AppContext.uncompress(ref destbytes[0], ref destlen, ref bytes[0], srclen);
+            while (AppContext.uncompress(ref destbytes[0], ref destlen, ref bytes[0], srclen) == -5) // Z_BUF_ERROR: 缓冲区不够, 加倍再解
+            {
+                destlen = (uint)destbytes.Length * 2;
+                destbytes = new byte[destlen];
+            }
 
             String jsonstr = Encoding.UTF8.GetString(destbytes);
 
@@ -218,9 +222,10 @@ namespace PosServer.Service
         {
             byte[] bytes = Encoding.UTF8.GetBytes(json);
             uint srclen = (uint)bytes.Length;
-            uint destlen = 8000;
+            uint destlen = srclen + srclen / 1000 + 13; // 不小于 zlib 的 compressBound
             byte[] destbytes = new byte[destlen];
             AppContext.compress(ref destbytes[0], ref destlen, ref bytes[0], srclen);
+            Array.Resize(ref destbytes, (int)destlen);
             return destbytes;
         }
     }
