@@ -163,7 +163,7 @@ namespace PosServer.Service
                 string logstr_short = className + "#" + actionName + ":" + ex.Message;
                 if(ex.InnerException!=null)
                     logstr_short+=ex.InnerException.Message;
-                string logstr = className + "#" + actionName + ":" + ex.GED();
+                string logstr = className + "#" + actionName + ":" + ex.ToString();
                 if (!String.IsNullOrEmpty(req_json))
                     logstr += "JSON=>" + req_json;
                 GLog.WritewcfLog(DateTime.Now.ToString() + "-response:" + logstr_short);
@@ -264,12 +264,6 @@ namespace PosServer.Service
             if (position != inBuffer.Length)
                 Array.Resize<byte>(ref inBuffer, position);
             return inBuffer;
-        }
-
-        // 异常的全部信息: 消息, 堆栈, 内部异常
-        public static string GED(this Exception ex)
-        {
-            return ex.ToString();
         }
     }
 }

@@ -179,7 +179,7 @@ namespace PosServer.Service
             catch (Exception ex)
             {
                 mOnStarted("服务启动失败:" + ex.Message);
-                GLog.WriteLog2("RunService 异常;" + ex.GED());
+                GLog.WriteLog2("RunService 异常;" + ex.ToString());
                 try
                 {
                     if (mHost != null)
