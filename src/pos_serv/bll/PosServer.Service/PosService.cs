@@ -16,7 +16,7 @@ namespace PosServer.Service
     [ServiceBehavior(ConcurrencyMode = System.ServiceModel.ConcurrencyMode.Multiple, InstanceContextMode = InstanceContextMode.PerCall, UseSynchronizationContext = false)]
     public class PosService: IService
     {
-        public static Assembly mAssemblyAssBLL; 
+        public static Assembly mAssemblyBLL; 
         public static Assembly mAssemblyModel;
 
         public Stream Test()
@@ -94,18 +94,18 @@ namespace PosServer.Service
                     {
                         if (dt.Rows[0]["evmetor_prod_type"].ToString() == "sxposflag10" || dt.Rows[0]["evmetor_prod_type"].ToString() == "eShopXN6")
                         {
-                            servicetype = mAssemblyAssBLL.GetType("PosServer.BLL.Member_Yun");
+                            servicetype = mAssemblyBLL.GetType("PosServer.BLL.Member_Yun");
                         }
                         else
-                            servicetype = mAssemblyAssBLL.GetType("PosServer.BLL." + className);
+                            servicetype = mAssemblyBLL.GetType("PosServer.BLL." + className);
                     }
                     else
-                        servicetype = mAssemblyAssBLL.GetType("PosServer.BLL." + className);
+                        servicetype = mAssemblyBLL.GetType("PosServer.BLL." + className);
 
                 }
                 else
                 {
-                    servicetype = mAssemblyAssBLL.GetType("PosServer.BLL." + className);
+                    servicetype = mAssemblyBLL.GetType("PosServer.BLL." + className);
                 }
 
                 if (servicetype == null)

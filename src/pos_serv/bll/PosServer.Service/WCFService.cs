@@ -31,7 +31,7 @@ namespace PosServer.Service
                 if (asse.ManifestModule.Name.Equals("PosServer.Model.dll", StringComparison.CurrentCultureIgnoreCase))
                     PosService.mAssemblyModel = asse;
                 if (asse.ManifestModule.Name.Equals("PosServer.BLL.dll", StringComparison.CurrentCultureIgnoreCase))
-                    PosService.mAssemblyAssBLL = asse;
+                    PosService.mAssemblyBLL = asse;
             }
 
             Uri baseaddress = new Uri("http://0.0.0.0:" + serverPort + "/pos");
