@@ -75,10 +75,10 @@ namespace PosServer.Service
                     req_json = Encoding.UTF8.GetString(req_bytes);
                 }
 
-                Request<object> return_lis = null;
+                Request<object> req_obj = null;
                 try
                 {
-                    return_lis = JsonConvert.DeserializeObject<Request<object>>(req_json);
+                    req_obj = JsonConvert.DeserializeObject<Request<object>>(req_json);
                 }catch{ }
 
                 if (AppContext.IsDebug)
@@ -87,9 +87,9 @@ namespace PosServer.Service
                 }
 
                 Type servicetype = null;
-                if (className == "Member" && return_lis != null && !String.IsNullOrEmpty(return_lis.ShopID))
+                if (className == "Member" && req_obj != null && !String.IsNullOrEmpty(req_obj.ShopID))
                 {
-                    DataTable dt = BLL.ConfigBll.SelectCfg(return_lis.ShopID);
+                    DataTable dt = BLL.ConfigBll.SelectCfg(req_obj.ShopID);
                     if (dt != null && dt.Rows.Count > 0)
                     {
                         if (dt.Rows[0]["evmetor_prod_type"].ToString() == "sxposflag10" || dt.Rows[0]["evmetor_prod_type"].ToString() == "eShopXN6")
