@@ -68,7 +68,7 @@ namespace PosServer.Service
                 byte[] req_bytes = inputStream.ReadBytes();               
                 if (compressData)
                 {
-                    req_json = GetRequestParmaters(req_bytes);
+                    req_json = GetRequestParameters(req_bytes);
                 }
                 else
                 {
@@ -148,7 +148,7 @@ namespace PosServer.Service
                 byte[] bytes;
                 if (compressData)
                 {
-                    bytes = GetResonseData(responseJson);
+                    bytes = GetResponseData(responseJson);
                 }
                 else
                 {
@@ -184,7 +184,7 @@ namespace PosServer.Service
                 }
                 if (compressData)
                 {
-                    bytes = GetResonseData(fullReturn);
+                    bytes = GetResponseData(fullReturn);
                 }
                 else
                 {
@@ -197,7 +197,7 @@ namespace PosServer.Service
             }
         }
 
-        private static String GetRequestParmaters(byte[] bytes)
+        private static String GetRequestParameters(byte[] bytes)
         {
 
             if (bytes.Length == 0)
@@ -218,7 +218,7 @@ namespace PosServer.Service
 
         }
 
-        private static byte[] GetResonseData(String json)
+        private static byte[] GetResponseData(String json)
         {
             byte[] bytes = Encoding.UTF8.GetBytes(json);
             uint srclen = (uint)bytes.Length;

@@ -90,10 +90,10 @@ namespace PosServer.Service
 
             _thread = new Thread(RunService);
             GLog.WriteLog2("注册 _thread = new Thread(RunService);");
-            Version Win2008Vision = new Version("6.0.0.0");
-            Version currSystemVision = System.Environment.OSVersion.Version;
-            GLog.WriteLog2("当前系统版本是：" + currSystemVision.ToString());
-            if (currSystemVision.CompareTo(Win2008Vision) >= 0)
+            Version Win2008Version = new Version("6.0.0.0");
+            Version currSystemVersion = System.Environment.OSVersion.Version;
+            GLog.WriteLog2("当前系统版本是：" + currSystemVersion.ToString());
+            if (currSystemVersion.CompareTo(Win2008Version) >= 0)
             {
                 _useThreadHost = true;
                 GLog.WriteLog2("系统是2008或以上");
